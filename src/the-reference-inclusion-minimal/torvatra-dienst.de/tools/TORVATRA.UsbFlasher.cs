@@ -20,9 +20,9 @@ public sealed class ToolUpdateService : IDisposable
 
     private readonly HttpClient _http;
 
-    public ToolUpdateService()
+    public ToolUpdateService(HttpClient? httpClient = null)
     {
-        _http = new HttpClient(new HttpClientHandler
+        _http = httpClient ?? new HttpClient(new HttpClientHandler
         {
             AllowAutoRedirect = true,
             AutomaticDecompression = System.Net.DecompressionMethods.All
