@@ -324,7 +324,7 @@ public partial class MainWindow
             }
             else
             {
-                UpdateManualWifiPending(revealPasswordText: false);
+                UpdateManualWifiPending(showReadyText: false);
                 wifiForDevice = _pendingWifi;
                 if (wifiForDevice is null)
                 {
@@ -528,7 +528,7 @@ public partial class MainWindow
         PortComboBox.Text = string.Empty;
         UpdateDeviceIdentityHeader();
         await RefreshPortsAsync().ConfigureAwait(true);
-        await CheckServerAsync(selectLatest: true).ConfigureAwait(true);
+        await CheckServerAsync(silent: true).ConfigureAwait(true);
         _maxReachedStep = 1;
         SetStep(1);
         AppendLog(keepWifi ? "Nächstes Gerät: WLAN-Einstellungen wurden beibehalten." : "Nächstes Gerät: alle gerätebezogenen Daten wurden zurückgesetzt.");
@@ -543,7 +543,7 @@ public partial class MainWindow
     private async void RefreshFirmwareButton_Click(object sender, RoutedEventArgs e)
     {
         _manualReleaseSelection = false;
-        await CheckServerAsync(selectLatest: false).ConfigureAwait(true);
+        await CheckServerAsync(silent: false).ConfigureAwait(true);
     }
 
     private async void FirmwareComboBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)

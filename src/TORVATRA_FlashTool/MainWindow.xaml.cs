@@ -401,7 +401,7 @@ namespace TORVATRA.UsbFlasher
                 await trigger(port, cancellationToken);
             }
 
-            bool ok = await WaitForManualInspectionChoiceAsync(key, title, instruction, cancellationToken);
+            bool ok = await RequestInspectionConfirmationAsync(key, title, instruction, cancellationToken);
             assign(ok);
             return port;
         }

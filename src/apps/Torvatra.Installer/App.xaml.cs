@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace TORVATRA.UsbFlasher;
+
+public partial class App : Application
+{
+}
