@@ -646,6 +646,8 @@ public partial class MainWindow : Window
         }
 
         SetDiagnosticsProcessing(false);
+        DiagnosticsRunningMessageText.Text = "Prüfung abgeschlossen";
+        DiagnosticsRunningInstructionText.Text = string.Empty;
         var failed = GetFailedTestKeys(result);
         if (failed.Count == 0)
         {
