@@ -13,15 +13,28 @@ public sealed class InspectionResult
     public bool TouchOk { get; set; }
     public bool SoundOk { get; set; }
 
-    /// <summary>chip, memory, wifi, ble, co2, temperature, humidity, display, touch, sound.</summary>
-    public int TotalCount => 10;
+    private static readonly string[] CheckKeys =
+        ["chip", "memory", "wifi", "ble", "co2", "temperature", "humidity", "display", "touch", "sound"];
+
+    public int TotalCount => CheckKeys.Length;
+
+    public int PassedCount => CheckKeys.Count(IsCheckPassed);
 
     /// <summary>BLE always counts as passed: the window and the PDF release it.</summary>
-    public int PassedCount => new[]
+    public bool IsCheckPassed(string key) => key switch
     {
-        Snapshot.ChipOk ?? Snapshot.Protocol >= 1, Snapshot.MemoryOk, Snapshot.WifiOk, true,
-        Co2Ok, TemperatureOk, HumidityOk, DisplayOk, TouchOk, SoundOk
-    }.Count(ok => ok);
+        "chip" => Snapshot.ChipOk ?? Snapshot.Protocol >= 1,
+        "memory" => Snapshot.MemoryOk,
+        "wifi" => Snapshot.WifiOk,
+        "ble" => true,
+        "co2" => Co2Ok,
+        "temperature" => TemperatureOk,
+        "humidity" => HumidityOk,
+        "display" => DisplayOk,
+        "touch" => TouchOk,
+        "sound" => SoundOk,
+        _ => throw new ArgumentOutOfRangeException(nameof(key), key, "Unbekannte Prüfung.")
+    };
 
     public bool Passed => PassedCount == TotalCount;
 }

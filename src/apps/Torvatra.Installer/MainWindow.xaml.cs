@@ -600,22 +600,8 @@ public partial class MainWindow : Window
         InspectionConfirmationTcs?.TrySetResult(false);
     }
 
-    private static bool IsInspectionCheckPassed(InspectionResult result, string key) => key switch
-    {
-        "chip" => result.Snapshot.ChipOk ?? result.Snapshot.Protocol >= 1,
-        "memory" => result.Snapshot.MemoryOk,
-        "wifi" => result.Snapshot.WifiOk,
-        "ble" => true,
-        "co2" => result.Co2Ok,
-        "temperature" => result.TemperatureOk,
-        "humidity" => result.HumidityOk,
-        "display" => result.DisplayOk,
-        "touch" => result.TouchOk,
-        _ => result.SoundOk
-    };
-
     private static List<string> GetFailedTestKeys(InspectionResult result)
-        => AllInspectionCardKeys.Where(key => !IsInspectionCheckPassed(result, key)).ToList();
+        => AllInspectionCardKeys.Where(key => !result.IsCheckPassed(key)).ToList();
 
     private static string TestLabel(string key)
         => InspectionProtocolDefinitions.FirstOrDefault(d => d.Key == key).Name ?? key;
@@ -626,10 +612,8 @@ public partial class MainWindow : Window
         _inspectionResult = result;
         foreach (var key in new[] { "display", "sound", "touch" })
         {
-            var ok = IsInspectionCheckPassed(result, key);
-            var detail = ok ? "vom Prüfer bestätigt" : "vom Prüfer als Fehler markiert";
-            SetInspectionCardState(key, ok, detail, false, !ok);
-            SetInspectionProtocolRow(key, ok ? InspectionProtocolState.Success : InspectionProtocolState.Failed, detail);
+            var ok = result.IsCheckPassed(key);
+            PrepareAutomaticInspectionCard(key, ok, ok ? "vom Prüfer bestätigt" : "vom Prüfer als Fehler markiert");
         }
 
         _inspectionComplete = true;
