@@ -247,7 +247,7 @@ public partial class MainWindow : Window
         if (!IsLoaded || _serviceEraseMode) return;
 
         BackButton.Visibility = _step is 2 or 3 ? Visibility.Visible : Visibility.Collapsed;
-        BackButton.IsEnabled = !_busy && _step is 2 or 3;
+        BackButton.IsEnabled = !_busy;
         NextButton.Visibility = Visibility.Visible;
         NextButton.IsEnabled = !_busy && _step is not (4 or 5);
         NextButton.Content = _step switch
