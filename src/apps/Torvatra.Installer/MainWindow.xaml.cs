@@ -188,8 +188,6 @@ public partial class MainWindow : Window
         ResetInspectionUi();
         SetStep(1);
         AppendLog("TORVATRA USB-Flasher " + ToolUpdateService.CurrentVersion + " gestartet.");
-        await RefreshPortsAsync();
-        await CheckServerAsync(silent: false);
         try
         {
             if (await _toolUpdate.CheckDownloadAndLaunchAsync(AppendLogThreadSafe, CancellationToken.None))
@@ -201,6 +199,8 @@ public partial class MainWindow : Window
         {
             AppendLog("Tool-Update konnte nicht installiert werden: " + ex.Message);
         }
+        await RefreshPortsAsync();
+        await CheckServerAsync(silent: false);
     }
 
     private void SetStep(int step)
