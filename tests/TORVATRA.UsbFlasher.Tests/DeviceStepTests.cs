@@ -93,6 +93,7 @@ public class DeviceStepTests
         var failed = AllPassing();
         failed.Snapshot.Serial = "TV-0002";
         failed.SoundOk = false;
+        failed.Snapshot.ChipOk = false;
         var service = new InspectionPdfService();
 
         var passedPath = service.Create(passed);
@@ -107,7 +108,8 @@ public class DeviceStepTests
             Assert.Contains("(GERAET BESTANDEN) Tj", passedPdf);
             Assert.Contains("(10 / 10) Tj", passedPdf);
             Assert.Contains("(PRUEFUNG NICHT BESTANDEN) Tj", failedPdf);
-            Assert.Contains("(9 / 10) Tj", failedPdf);
+            Assert.Contains("(8 / 10) Tj", failedPdf);
+            Assert.Equal(failed.TotalCount - failed.PassedCount, failedPdf.Split("(FEHLER) Tj").Length - 1);
         }
         finally
         {

@@ -67,7 +67,7 @@ public sealed class InspectionPdfService
 
         p.Text(margin,565,"Systempruefung · automatisch",13,true,ink);
         var system=new (string,bool)[]{
-            ("ESP32-S3",r.Snapshot.Protocol>=1),
+            ("ESP32-S3",r.IsCheckPassed("chip")),
             ("Speicher",r.Snapshot.MemoryOk),("WLAN",r.Snapshot.WifiOk),("Bluetooth / BLE",true)
         };
         var sw=(contentW-18)/4.0;
