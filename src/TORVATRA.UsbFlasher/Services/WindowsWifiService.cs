@@ -77,7 +77,8 @@ public sealed class WindowsWifiService
         var profileName = profile.Root?.Elements().FirstOrDefault(e => e.Name.LocalName == "name")?.Value.Trim() ?? string.Empty;
         var ssid = profile.Descendants().FirstOrDefault(e => e.Name.LocalName == "SSIDConfig")?
             .Descendants().FirstOrDefault(e => e.Name.LocalName == "name")?.Value.Trim() ?? profileName;
-        var isOpen = "open".Equals(Value("authentication"), StringComparison.OrdinalIgnoreCase);
+        var isOpen = "open".Equals(Value("authentication"), StringComparison.OrdinalIgnoreCase)
+            && "none".Equals(Value("encryption"), StringComparison.OrdinalIgnoreCase);
         var key = Value("keyMaterial");
         if (withKey && !isOpen)
         {
