@@ -274,13 +274,24 @@ public sealed class ToolUpdateService : IDisposable
             {
                 using var cert = new System.Security.Cryptography.X509Certificates.X509Certificate2(
                     System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(exePath));
+                // Nur ein Update vom Herausgeber dieses laufenden Programms wird gestartet.
+                using var own = new System.Security.Cryptography.X509Certificates.X509Certificate2(
+                    System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(Environment.ProcessPath ?? string.Empty));
+                if (!cert.Subject.Equals(own.Subject, StringComparison.Ordinal))
+                {
+                    throw new InvalidDataException("Die heruntergeladene EXE ist nicht vom Herausgeber dieses Programms signiert: " + cert.Subject + ".");
+                }
                 return string.IsNullOrWhiteSpace(cert.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, false))
                     ? cert.Subject
                     : cert.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, false);
             }
+            catch (InvalidDataException)
+            {
+                throw;
+            }
             catch
             {
-                return "Windows-vertrauenswürdiger Herausgeber";
+                throw new InvalidDataException("Der Herausgeber der heruntergeladenen EXE ließ sich nicht mit dem dieses Programms vergleichen.");
             }
         }
         finally
