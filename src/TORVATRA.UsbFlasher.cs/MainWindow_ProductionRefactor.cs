@@ -238,6 +238,13 @@ public partial class MainWindow
             return;
         }
 
+        // Während der Dialoge kann die Installation schon geendet haben.
+        if (!_busy || _step != 4 || _operationCts is null)
+        {
+            AppendLog("Installationsabbruch: Installation war bereits beendet.");
+            return;
+        }
+
         AppendLog("Installationsabbruch vom Benutzer doppelt bestätigt. Cancellation wird ausgelöst.");
         AbortInstallationButton.IsEnabled = false;
         AbortInstallationButton.Content = "Abbruch läuft …";
