@@ -394,6 +394,9 @@ public sealed class FactoryDiagnosticService : IDisposable
                     {
                         builder.Append(character);
                     }
+
+                    // Eine Zeile, die noch ankommt, wird nicht mitten im Empfang abgeschnitten.
+                    deadline = Environment.TickCount64 + timeoutMs;
                     break;
             }
         }

@@ -195,6 +195,8 @@ public sealed class SdWifiPrepService
             {
                 continue;
             }
+            // Eine Zeile, die noch ankommt, wird nicht mitten im Empfang abgeschnitten.
+            deadline = Environment.TickCount64 + timeoutMs;
             if (next.Value == (byte)'\n')
             {
                 break;
