@@ -393,10 +393,10 @@ public sealed class FactoryDiagnosticService : IDisposable
                     if (builder.Length < 4096 && character >= 32)
                     {
                         builder.Append(character);
+                        // Eine Zeile, die noch ankommt, wird nicht mitten im Empfang abgeschnitten.
+                        deadline = Environment.TickCount64 + timeoutMs;
                     }
 
-                    // Eine Zeile, die noch ankommt, wird nicht mitten im Empfang abgeschnitten.
-                    deadline = Environment.TickCount64 + timeoutMs;
                     break;
             }
         }
