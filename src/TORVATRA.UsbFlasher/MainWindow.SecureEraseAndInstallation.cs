@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Media;
 using TORVATRA.UsbFlasher.Models;
 
 namespace TORVATRA.UsbFlasher;
@@ -13,7 +12,7 @@ public partial class MainWindow
     {
         _secureEraseVerifiedPort = string.Empty;
         SecureEraseProbeTitleText.Text = "Noch nicht geprüft";
-        SecureEraseProbeTitleText.Foreground = (Brush)Brush("#7B909D");
+        SecureEraseProbeTitleText.Foreground = Brush("#7B909D");
         SecureEraseProbeDetailText.Text = "Der Flasher prüft den Chip direkt über den ROM-Bootloader. Das TORVATRA-System selbst muss nicht starten.";
         SecureEraseProgressBar.Value = 0;
         SecureEraseConfirmDeviceCheckBox.IsChecked = false;
@@ -41,7 +40,7 @@ public partial class MainWindow
             var detail = await _flasher.ProbeAsync(port, AppendLogThreadSafe, cts.Token).ConfigureAwait(true);
             _secureEraseVerifiedPort = port;
             SecureEraseProbeTitleText.Text = $"✓ {port} · ESP32-S3 bestätigt";
-            SecureEraseProbeTitleText.Foreground = (Brush)Brush("#1F9B70");
+            SecureEraseProbeTitleText.Foreground = Brush("#1F9B70");
             SecureEraseProbeDetailText.Text = detail;
             SecureEraseStatusTitleText.Text = "Gerät eindeutig geprüft";
             SecureEraseStatusText.Text = "Jetzt beide Sicherheitsbestätigungen aktivieren. Erst danach wird die vollständige Löschung freigegeben.";
@@ -50,7 +49,7 @@ public partial class MainWindow
         {
             _secureEraseVerifiedPort = string.Empty;
             SecureEraseProbeTitleText.Text = $"✕ {port} ist nicht als ESP32-S3 bestätigt";
-            SecureEraseProbeTitleText.Foreground = (Brush)Brush("#C75655");
+            SecureEraseProbeTitleText.Foreground = Brush("#C75655");
             SecureEraseProbeDetailText.Text = ex.Message;
             SecureEraseStatusTitleText.Text = "Gerät nicht freigegeben";
             SecureEraseStatusText.Text = "Es wird nichts gelöscht. Bitte den richtigen COM-Port auswählen oder die USB-Verbindung prüfen.";
@@ -99,7 +98,7 @@ public partial class MainWindow
 
             _secureEraseVerifiedPort = string.Empty;
             SecureEraseProbeTitleText.Text = $"✓ {port} · Flash gelöscht";
-            SecureEraseProbeTitleText.Foreground = (Brush)Brush("#1F9B70");
+            SecureEraseProbeTitleText.Foreground = Brush("#1F9B70");
             SecureEraseProbeDetailText.Text = "Der gesamte externe 16-MB-Flash wurde gegen den leeren 0xFF-Zustand verifiziert.";
             SecureEraseStatusTitleText.Text = "ESP32 vollständig gelöscht";
             SecureEraseStatusText.Text = "Keine TORVATRA-Firmware ist mehr bootfähig vorhanden. Unveränderliche eFuses/MAC bleiben hardwarebedingt erhalten.";
@@ -323,7 +322,7 @@ public partial class MainWindow
                 {
                     _pendingWifi = null;
                     WifiAfterInstallStatusText.Text = "WLAN konnte nicht vorbereitet werden: " + ex.Message;
-                    WifiAfterInstallStatusText.Foreground = (Brush)Brush("#9B403F");
+                    WifiAfterInstallStatusText.Foreground = Brush("#9B403F");
                     ShowFriendlyMessage("WLAN nicht verfügbar", ex.Message + Environment.NewLine + Environment.NewLine + "Alternativ 'Anderes WLAN verwenden' auswählen und die Zugangsdaten dort eingeben.");
                     UpdateNavigation();
                     return;
@@ -342,7 +341,7 @@ public partial class MainWindow
             }
 
             WifiAfterInstallStatusText.Text = $"✓ WLAN '{wifiForDevice.Ssid}' ist bereit. Vor dem normalen Server-Flash wird die interne SD-Karte schnell formatiert und /torvatra_wifi.txt darauf geschrieben.";
-            WifiAfterInstallStatusText.Foreground = (Brush)Brush("#26755A");
+            WifiAfterInstallStatusText.Foreground = Brush("#26755A");
         }
 
         _licenseMonitorCts?.Cancel();
@@ -404,7 +403,7 @@ public partial class MainWindow
                     progress,
                     _operationCts.Token).ConfigureAwait(true);
                 WifiAfterInstallStatusText.Text = $"✓ {sdResult.FilePath} wurde auf die interne SD-Karte geschrieben und exakt zurückgelesen. Die SD-Karte wird jetzt nicht mehr angefasst.";
-                WifiAfterInstallStatusText.Foreground = (Brush)Brush("#26755A");
+                WifiAfterInstallStatusText.Foreground = Brush("#26755A");
                 AppendLog("SD-Karte abgeschlossen. Ab jetzt erfolgt ausschließlich der normale Firmware-Flash vom Online-Server.");
             }
 
@@ -525,7 +524,7 @@ public partial class MainWindow
         WifiAfterInstallStatusText.Text = keepWifi
             ? "✓ WLAN-Einstellungen für das nächste Gerät übernommen: " + (keepWifiAccount?.Ssid ?? otherSsid)
             : "Optional. Wenn aktiviert, wird zuerst die kleine SD-WIFI-Firmware installiert. Sie formatiert die interne SD-Karte und schreibt /torvatra_wifi.txt. Danach wird die ausgewählte Server-Firmware normal installiert.";
-        WifiAfterInstallStatusText.Foreground = (Brush)Brush(keepWifi ? "#26755A" : "#7B909D");
+        WifiAfterInstallStatusText.Foreground = Brush(keepWifi ? "#26755A" : "#7B909D");
         KeepWifiForNextDeviceCheckBox.IsChecked = true;
         ResetInspectionUi();
         ResetLicenseUi();
