@@ -164,8 +164,8 @@ namespace TORVATRA.UsbFlasher
             NextButton.IsEnabled = false;
             PdfResultBorder.Visibility = Visibility.Collapsed;
             ManualTestFailBorder.Visibility = Visibility.Collapsed;
-            _activeManualInspectionKey = null;
-            _manualInspectionChoice = null;
+            InspectionConfirmationKey = null;
+            InspectionConfirmationTcs = null;
             ResetInspectionProtocolUi();
             SetInspectionState(
                 "Prüfung läuft",
@@ -231,8 +231,8 @@ namespace TORVATRA.UsbFlasher
             }
             finally
             {
-                _activeManualInspectionKey = null;
-                _manualInspectionChoice = null;
+                InspectionConfirmationKey = null;
+                InspectionConfirmationTcs = null;
                 ManualTestFailBorder.Visibility = Visibility.Collapsed;
                 _busy = false;
                 StartInspectionButton.IsEnabled = !string.IsNullOrWhiteSpace(InspectorNameBox.Text);

@@ -152,21 +152,9 @@ public partial class MainWindow : Window
     private CancellationTokenSource? _factoryTransitionCts;
     private CancellationTokenSource? _secureEraseCts;
 
-    // The manual display/sound/touch confirmation: one state, reached under both names.
-    private string? _activeManualInspectionKey;
-    private TaskCompletionSource<bool>? _manualInspectionChoice;
-
-    private string? InspectionConfirmationKey
-    {
-        get => _activeManualInspectionKey;
-        set => _activeManualInspectionKey = value;
-    }
-
-    private TaskCompletionSource<bool>? InspectionConfirmationTcs
-    {
-        get => _manualInspectionChoice;
-        set => _manualInspectionChoice = value;
-    }
+    // The manual display/sound/touch confirmation the inspector answers.
+    private string? InspectionConfirmationKey { get; set; }
+    private TaskCompletionSource<bool>? InspectionConfirmationTcs { get; set; }
 
     private SerialDevice? SelectedPort => PortComboBox.SelectedItem as SerialDevice;
     private SerialDevice? SelectedSecureErasePort => SecureErasePortComboBox.SelectedItem as SerialDevice;
