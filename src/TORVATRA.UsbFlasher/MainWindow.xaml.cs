@@ -20,7 +20,7 @@ namespace TORVATRA.UsbFlasher;
 
 public partial class MainWindow : Window
 {
-    private static readonly (string Key, string Name, bool NeedsPayload)[] InspectionProtocolDefinitions =
+    private static readonly (string Key, string Name, bool CountsAsTest)[] InspectionProtocolDefinitions =
     [
         ("factory", "Prüfdienst / COM", false),
         ("chip", "ESP32 / COM", true),
@@ -448,7 +448,7 @@ public partial class MainWindow : Window
     {
         InspectionProtocolPanel.Children.Clear();
         _inspectionProtocolRows.Clear();
-        foreach (var (key, name, needsPayload) in InspectionProtocolDefinitions)
+        foreach (var (key, name, countsAsTest) in InspectionProtocolDefinitions)
         {
             var icon = new TextBlock { Width = 24, Text = "○", Foreground = Brush("#7B909D"), FontWeight = FontWeights.Bold };
             var detail = new TextBlock { Foreground = Brush("#7B909D"), TextTrimming = TextTrimming.CharacterEllipsis, Text = "wartet" };
@@ -464,7 +464,7 @@ public partial class MainWindow : Window
             InspectionProtocolPanel.Children.Add(container);
             _inspectionProtocolRows[key] = new InspectionProtocolVisual
             {
-                Container = container, Icon = icon, Detail = detail, Time = time, CountsAsTest = needsPayload
+                Container = container, Icon = icon, Detail = detail, Time = time, CountsAsTest = countsAsTest
             };
         }
 
