@@ -132,16 +132,16 @@ public sealed class Esp32NativeFlasherService
         {
             var images = new[]
             {
-                ("SD-WIFI bootloader.bin", bootloaderData!, 0x00000u),
-                ("SD-WIFI partitions.bin", partitionsData!, 0x08000u),
-                ("SD-WIFI firmware.bin", firmwareData!, 0x20000u)
+                (Name: "SD-WIFI bootloader.bin", Data: bootloaderData!, Address: 0x00000u),
+                (Name: "SD-WIFI partitions.bin", Data: partitionsData!, Address: 0x08000u),
+                (Name: "SD-WIFI firmware.bin", Data: firmwareData!, Address: 0x20000u)
             };
 
             foreach (var image in images)
             {
-                if (image.Item2 is null || image.Item2.Length == 0)
+                if (image.Data is null || image.Data.Length == 0)
                 {
-                    throw new InvalidDataException($"Eingebettete SD-WIFI-Firmware ist leer: {image.Item1}");
+                    throw new InvalidDataException($"Eingebettete SD-WIFI-Firmware ist leer: {image.Name}");
                 }
             }
 
@@ -152,21 +152,21 @@ public sealed class Esp32NativeFlasherService
             log?.Invoke("SD-WIFI-Hilfsfirmware wird zur Stabilität mit 115.200 Baud geflasht.");
             AttachAndConfigureFlash(serial, 16 * 1024 * 1024, log, cancellationToken);
 
-            var total = images.Sum(static x => (long)x.Item2.Length);
+            var total = images.Sum(static x => (long)x.Data.Length);
             var done = 0L;
             foreach (var image in images)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var data = image.Item2;
-                log?.Invoke($"Schreibe integrierte SD-WIFI-Firmware: {image.Item1} ({data.Length:N0} Bytes) nach 0x{image.Item3:X8}.");
-                WriteBuffer(serial, image.Item3, data,
+                var data = image.Data;
+                log?.Invoke($"Schreibe integrierte SD-WIFI-Firmware: {image.Name} ({data.Length:N0} Bytes) nach 0x{image.Address:X8}.");
+                WriteBuffer(serial, image.Address, data,
                     ratio =>
                     {
                         var current = done + (long)Math.Round(data.Length * ratio);
                         var value = total <= 0 ? 0 : Math.Clamp((double)current / total, 0, 1);
-                        progress?.Report(new OperationProgress(10 + value * 12, "SD-WIFI-Firmware wird installiert", $"{image.Item1} · {value:P0}"));
+                        progress?.Report(new OperationProgress(10 + value * 12, "SD-WIFI-Firmware wird installiert", $"{image.Name} · {value:P0}"));
                     }, cancellationToken);
-                VerifyMd5(serial, image.Item3, data, log, cancellationToken);
+                VerifyMd5(serial, image.Address, data, log, cancellationToken);
                 done += data.Length;
             }
 
@@ -316,7 +316,7 @@ public sealed class Esp32NativeFlasherService
         {
             try
             {
-                var payload = UInt32Payload((uint)FastBaud, 0);
+                var payload = UInt32Payload(FastBaud, 0);
                 SendCommand(serial, CmdChangeBaud, payload, 0, 1200, cancellationToken);
                 serial.SetBaudRate(FastBaud);
                 serial.Purge();
@@ -363,8 +363,7 @@ public sealed class Esp32NativeFlasherService
 
         var blocks = (source.Length + FlashBlockSize - 1) / FlashBlockSize;
         var eraseSize = AlignUp(source.Length, FlashSectorSize);
-        uint packetSize = checked((uint)FlashBlockSize);
-        var beginPayload = UInt32Payload((uint)eraseSize, (uint)blocks, packetSize, address, 0);
+        var beginPayload = UInt32Payload((uint)eraseSize, (uint)blocks, FlashBlockSize, address, 0);
         var beginTimeoutMs = ComputeFlashBeginTimeoutMs(eraseSize);
         SendCommand(serial, CmdFlashBegin, beginPayload, 0, beginTimeoutMs, cancellationToken);
 
@@ -380,7 +379,7 @@ public sealed class Esp32NativeFlasherService
             Buffer.BlockCopy(source, sourceOffset, block, 0, sourceCount);
 
             var payload = new byte[16 + FlashBlockSize];
-            BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(0, 4), (uint)FlashBlockSize);
+            BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(0, 4), FlashBlockSize);
             BinaryPrimitives.WriteUInt32LittleEndian(payload.AsSpan(4, 4), checked((uint)sequence));
             Buffer.BlockCopy(block, 0, payload, 16, FlashBlockSize);
             var checksum = ComputeChecksum(block);

@@ -117,7 +117,7 @@ internal sealed class NativeSerialPort : IDisposable
     {
         EnsureNotDisposed();
         SetReadTimeout(timeoutMs);
-        var one = new [] { (byte)0 };
+        var one = new byte[1];
         if (!ReadFile(_handle, one, 1, out var read, IntPtr.Zero)) ThrowLastWin32("USB/Seriell-Lesen fehlgeschlagen.");
         return read == 1 ? one[0] : null;
     }
