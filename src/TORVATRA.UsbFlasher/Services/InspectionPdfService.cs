@@ -53,7 +53,7 @@ public sealed class InspectionPdfService
         p.TextRight(pageW-margin-14,679,$"{r.PassedCount} / {r.TotalCount}",15,true,statusAccent);
         p.TextRight(pageW-margin-14,663,"Pruefungen erfolgreich",7,false,muted);
 
-        var info = new (string,string)[]{
+        var info = new (string Label,string Value)[]{
             ("SERIENNUMMER", Value(r.Snapshot.Serial)),("FIRMWARE", Value(r.Snapshot.Firmware)),
             ("PRUEFZEIT", r.FinishedAt.ToString("dd.MM.yyyy HH:mm")),("PRUEFER", r.InspectorName)
         };
@@ -61,46 +61,46 @@ public sealed class InspectionPdfService
         for(var i=0;i<info.Length;i++){
             var x=margin+i*(cardW+gap);
             Card(p,x,592,cardW,44);
-            p.Text(x+9,619,info[i].Item1,6,true,muted);
-            p.Text(x+9,600,Trim(info[i].Item2,20),8.2,true,ink);
+            p.Text(x+9,619,info[i].Label,6,true,muted);
+            p.Text(x+9,600,Trim(info[i].Value,20),8.2,true,ink);
         }
 
         p.Text(margin,565,"Systempruefung · automatisch",13,true,ink);
-        var system=new (string,bool)[]{
+        var system=new (string Label,bool Ok)[]{
             ("ESP32-S3",r.IsCheckPassed("chip")),
             ("Speicher",r.Snapshot.MemoryOk),("WLAN",r.Snapshot.WifiOk),("Bluetooth / BLE",true)
         };
-        var sw=(contentW-18)/4.0;
+        var systemW=(contentW-18)/4.0;
         for(var i=0;i<system.Length;i++){
-            var x=margin+i*(sw+6); Card(p,x,516,sw,35);
-            p.Text(x+9,536,system[i].Item2?"OK":"FEHLER",7,true,system[i].Item2?green:red);
-            p.Text(x+9,523,system[i].Item1,6.4,true,ink);
+            var x=margin+i*(systemW+6); Card(p,x,516,systemW,35);
+            p.Text(x+9,536,system[i].Ok?"OK":"FEHLER",7,true,system[i].Ok?green:red);
+            p.Text(x+9,523,system[i].Label,6.4,true,ink);
         }
 
         p.Text(margin,488,"Sensorpruefung · automatisch",13,true,ink);
-        var sensors=new (string,bool,string)[]{
+        var sensors=new (string Label,bool Ok,string Reading)[]{
             ("CO2",r.Co2Ok,Format(r.Snapshot.Co2Ppm,"0")+" ppm"),
             ("Temperatur",r.TemperatureOk,Format(r.Snapshot.TemperatureC,"0.0")+" C"),
             ("Luftfeuchte",r.HumidityOk,Format(r.Snapshot.HumidityRh,"0.0")+" %")
         };
-        var senW=(contentW-16)/3.0;
+        var sensorW=(contentW-16)/3.0;
         for(var i=0;i<sensors.Length;i++){
-            var x=margin+i*(senW+8); Card(p,x,435,senW,39);
-            p.Text(x+9,457,sensors[i].Item2?"OK":"FEHLER",7,true,sensors[i].Item2?green:red);
-            p.Text(x+9,444,sensors[i].Item1+" · "+sensors[i].Item3,6.4,true,ink);
+            var x=margin+i*(sensorW+8); Card(p,x,435,sensorW,39);
+            p.Text(x+9,457,sensors[i].Ok?"OK":"FEHLER",7,true,sensors[i].Ok?green:red);
+            p.Text(x+9,444,sensors[i].Label+" · "+sensors[i].Reading,6.4,true,ink);
         }
 
         p.Text(margin,405,"Benutzerpruefung · bestaetigt durch Pruefer",13,true,ink);
-        var checks=new (string,bool)[]{ ("Display",r.DisplayOk),("Touch",r.TouchOk),("Sound",r.SoundOk) };
+        var checks=new (string Label,bool Ok)[]{ ("Display",r.DisplayOk),("Touch",r.TouchOk),("Sound",r.SoundOk) };
         for(var i=0;i<checks.Length;i++){
-            var x=margin+i*(senW+8); Card(p,x,352,senW,39);
-            p.Text(x+9,374,checks[i].Item2?"OK":"FEHLER",7,true,checks[i].Item2?green:red);
-            p.Text(x+9,361,checks[i].Item1,6.4,true,ink);
+            var x=margin+i*(sensorW+8); Card(p,x,352,sensorW,39);
+            p.Text(x+9,374,checks[i].Ok?"OK":"FEHLER",7,true,checks[i].Ok?green:red);
+            p.Text(x+9,361,checks[i].Label,6.4,true,ink);
         }
 
         p.Text(margin,322,"Technische Dokumentation",13,true,ink);
         Card(p,margin,248,contentW,58);
-        var details = new (string,string)[]{
+        var details = new (string Label,string Value)[]{
             ("Chip",Value(r.Snapshot.Chip)),("Chip-UID",Value(r.Snapshot.ChipUid)),
             ("Flash / PSRAM",Bytes(r.Snapshot.FlashBytes)+" / "+Bytes(r.Snapshot.PsramBytes)),
             ("WLAN / BLE",r.Snapshot.Protocol>=4
@@ -112,8 +112,8 @@ public sealed class InspectionPdfService
         for(var i=0;i<details.Length;i++){
             var col=i%2; var row=i/2;
             var x=margin+10+col*260; var y=289-row*14;
-            p.Text(x,y,details[i].Item1,5.8,true,muted);
-            p.Text(x+72,y,Trim(details[i].Item2,29),6.3,true,(0.14,0.29,0.39));
+            p.Text(x,y,details[i].Label,5.8,true,muted);
+            p.Text(x+72,y,Trim(details[i].Value,29),6.3,true,(0.14,0.29,0.39));
         }
 
         Card(p,margin,166,contentW,57);
@@ -141,27 +141,27 @@ public sealed class InspectionPdfService
 
     private sealed class PdfCanvas
     {
-        private readonly System.Text.StringBuilder _b = new();
-        public string Content => _b.ToString();
-        public void Fill(double r,double g,double b) => _b.Append(FormattableString.Invariant($"{r:0.###} {g:0.###} {b:0.###} rg\n"));
-        public void Stroke(double r,double g,double b) => _b.Append(FormattableString.Invariant($"{r:0.###} {g:0.###} {b:0.###} RG\n"));
+        private readonly System.Text.StringBuilder _content = new();
+        public string Content => _content.ToString();
+        public void Fill(double r,double g,double b) => _content.Append(FormattableString.Invariant($"{r:0.###} {g:0.###} {b:0.###} rg\n"));
+        public void Stroke(double r,double g,double b) => _content.Append(FormattableString.Invariant($"{r:0.###} {g:0.###} {b:0.###} RG\n"));
         public void Rect(double x,double y,double w,double h,bool fill)
-            => _b.Append(FormattableString.Invariant($"{x:0.##} {y:0.##} {w:0.##} {h:0.##} re {(fill?"f":"S")}\n"));
+            => _content.Append(FormattableString.Invariant($"{x:0.##} {y:0.##} {w:0.##} {h:0.##} re {(fill?"f":"S")}\n"));
         public void RoundRect(double x,double y,double w,double h,double radius,bool fill)
         {
             var r=Math.Max(0,Math.Min(radius,Math.Min(w,h)/2)); var o=r*.5522847498;
-            _b.Append(FormattableString.Invariant($"{x+r:0.##} {y:0.##} m {x+w-r:0.##} {y:0.##} l "));
-            _b.Append(FormattableString.Invariant($"{x+w-r+o:0.##} {y:0.##} {x+w:0.##} {y+r-o:0.##} {x+w:0.##} {y+r:0.##} c "));
-            _b.Append(FormattableString.Invariant($"{x+w:0.##} {y+h-r:0.##} l {x+w:0.##} {y+h-r+o:0.##} {x+w-r+o:0.##} {y+h:0.##} {x+w-r:0.##} {y+h:0.##} c "));
-            _b.Append(FormattableString.Invariant($"{x+r:0.##} {y+h:0.##} l {x+r-o:0.##} {y+h:0.##} {x:0.##} {y+h-r+o:0.##} {x:0.##} {y+h-r:0.##} c "));
-            _b.Append(FormattableString.Invariant($"{x:0.##} {y+r:0.##} l {x:0.##} {y+r-o:0.##} {x+r-o:0.##} {y:0.##} {x+r:0.##} {y:0.##} c h {(fill?"f":"S")}\n"));
+            _content.Append(FormattableString.Invariant($"{x+r:0.##} {y:0.##} m {x+w-r:0.##} {y:0.##} l "));
+            _content.Append(FormattableString.Invariant($"{x+w-r+o:0.##} {y:0.##} {x+w:0.##} {y+r-o:0.##} {x+w:0.##} {y+r:0.##} c "));
+            _content.Append(FormattableString.Invariant($"{x+w:0.##} {y+h-r:0.##} l {x+w:0.##} {y+h-r+o:0.##} {x+w-r+o:0.##} {y+h:0.##} {x+w-r:0.##} {y+h:0.##} c "));
+            _content.Append(FormattableString.Invariant($"{x+r:0.##} {y+h:0.##} l {x+r-o:0.##} {y+h:0.##} {x:0.##} {y+h-r+o:0.##} {x:0.##} {y+h-r:0.##} c "));
+            _content.Append(FormattableString.Invariant($"{x:0.##} {y+r:0.##} l {x:0.##} {y+r-o:0.##} {x+r-o:0.##} {y:0.##} {x+r:0.##} {y:0.##} c h {(fill?"f":"S")}\n"));
         }
         public void Line(double x1,double y1,double x2,double y2)
-            => _b.Append(FormattableString.Invariant($"{x1:0.##} {y1:0.##} m {x2:0.##} {y2:0.##} l S\n"));
+            => _content.Append(FormattableString.Invariant($"{x1:0.##} {y1:0.##} m {x2:0.##} {y2:0.##} l S\n"));
         public void Text(double x,double y,string text,double size,bool bold,(double R,double G,double B) color)
         {
             Fill(color.R,color.G,color.B);
-            _b.Append("BT\n")
+            _content.Append("BT\n")
               .Append(bold ? "/F2 " : "/F1 ")
               .Append(size.ToString("0.##", CultureInfo.InvariantCulture))
               .Append(" Tf\n")
