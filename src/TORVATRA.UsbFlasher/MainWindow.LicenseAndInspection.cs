@@ -186,7 +186,7 @@ namespace TORVATRA.UsbFlasher
             try
             {
                 using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(8));
-                var (snapshot, correctedPort) = await RunAutomaticWithRecoveryAsync(cts.Token);
+                var (snapshot, currentPort) = await RunAutomaticWithRecoveryAsync(cts.Token);
                 var result = new InspectionResult { InspectorName = inspector, StartedAt = DateTime.Now };
                 ApplyAutomaticSnapshot(result, snapshot);
                 SetInspectionState(
@@ -195,7 +195,6 @@ namespace TORVATRA.UsbFlasher
                     "#E5F5EF",
                     "#26755A");
 
-                string currentPort = correctedPort;
                 currentPort = await RunManualTestWithRecoveryAsync(
                     currentPort, "display", _diagnostics.TriggerVisualTestAsync, "Display prüfen",
                     "Testbild kontrollieren. Wenn Farben und Flächen vollständig und sauber sind, die Karte DISPLAY anklicken.",

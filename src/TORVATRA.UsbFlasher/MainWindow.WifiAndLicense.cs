@@ -198,8 +198,7 @@ public partial class MainWindow : Window
 
         try
         {
-            var profiles = await _windowsWifi.GetSavedProfilesAsync();
-            _savedWifiProfiles = profiles.ToList();
+            _savedWifiProfiles = await _windowsWifi.GetSavedProfilesAsync();
             SavedWifiComboBox.ItemsSource = _savedWifiProfiles;
 
             if (_savedWifiProfiles.Count == 0)

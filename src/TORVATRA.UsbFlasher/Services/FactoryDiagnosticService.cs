@@ -191,7 +191,7 @@ public sealed class FactoryDiagnosticService : IDisposable
 
     private static bool IsComponentResult(string code)
     {
-        var area = (code.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? string.Empty);
+        var area = code.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? string.Empty;
         return area.Equals("CHIP", StringComparison.OrdinalIgnoreCase)
             || area.Equals("MEMORY", StringComparison.OrdinalIgnoreCase)
             || area.Equals("SENSOR", StringComparison.OrdinalIgnoreCase)

@@ -75,12 +75,9 @@ public sealed class FirmwareServerService
         };
 
         var files = new List<ServerFileCheck>(3);
-        var bootloaderResult = await bootloaderProbe;
-        files.Add(ToPublicCheck(bootloaderResult));
-        var partitionsResult = await partitionsProbe;
-        files.Add(ToPublicCheck(partitionsResult));
-        var firmwareResult = await firmwareProbe;
-        files.Add(ToPublicCheck(firmwareResult));
+        files.Add(ToPublicCheck(await bootloaderProbe));
+        files.Add(ToPublicCheck(await partitionsProbe));
+        files.Add(ToPublicCheck(await firmwareProbe));
 
         check.Files = files;
         return check;

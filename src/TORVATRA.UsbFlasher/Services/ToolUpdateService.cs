@@ -82,7 +82,7 @@ public sealed class ToolUpdateService : IDisposable
             UseShellExecute = true,
             WorkingDirectory = Path.GetDirectoryName(path) ?? Environment.CurrentDirectory
         };
-        var process = Process.Start(psi) ?? throw new IOException("Windows konnte die heruntergeladene Tool-Version nicht starten.");
+        _ = Process.Start(psi) ?? throw new IOException("Windows konnte die heruntergeladene Tool-Version nicht starten.");
         log?.Invoke("Tool-Update " + descriptor.Version + " wurde geprüft und geöffnet.");
         return true;
     }
