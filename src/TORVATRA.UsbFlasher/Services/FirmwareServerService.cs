@@ -9,9 +9,9 @@ namespace TORVATRA.UsbFlasher.Services;
 public sealed class FirmwareServerService
 {
     public const string BaseUrl = "https://update.torvatra.example/";
-    public const string VersionUrl = "https://update.torvatra.example/update";
-    public const string ReleasesUrl = "https://update.torvatra.example/releases/";
-    public const string ReleasesIndexUrl = "https://update.torvatra.example/releases/index.php";
+    public const string VersionUrl = BaseUrl + "update";
+    public const string ReleasesUrl = BaseUrl + "releases/";
+    public const string ReleasesIndexUrl = ReleasesUrl + "index.php";
 
     private readonly HttpClient _http;
 
@@ -197,7 +197,7 @@ public sealed class FirmwareServerService
         string[] candidates =
         [
             ReleasesIndexUrl,
-            "https://update.torvatra.example/releases/index.json"
+            ReleasesUrl + "index.json"
         ];
 
         foreach (var candidate in candidates)
