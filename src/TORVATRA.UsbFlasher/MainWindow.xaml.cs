@@ -468,7 +468,7 @@ public partial class MainWindow : Window
             };
         }
 
-        InspectionLiveSummaryText.Text = "0 von 10 Prüfungen abgeschlossen";
+        InspectionLiveSummaryText.Text = $"0 von {AllInspectionCardKeys.Length} Prüfungen abgeschlossen";
     }
 
     private void SetInspectionProtocolRow(string key, InspectionProtocolState state, string detail)
