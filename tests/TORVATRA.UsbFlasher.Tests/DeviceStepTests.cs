@@ -102,11 +102,12 @@ public class DeviceStepTests
         {
             var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "TORVATRA", "Pruefprotokolle");
             Assert.Equal(Path.Combine(folder, "TV-0001_Pruefprotokoll_2026-12-10_090430.pdf"), passedPath);
-            var passedPdf = File.ReadAllText(passedPath);
+            var passedPdf = File.ReadAllText(passedPath, System.Text.Encoding.Latin1);
             var failedPdf = File.ReadAllText(failedPath);
             Assert.StartsWith("%PDF-1.4", passedPdf);
             Assert.Contains("(GERAET BESTANDEN) Tj", passedPdf);
             Assert.Contains("(10 / 10) Tj", passedPdf);
+            Assert.Contains("(Systempruefung · automatisch) Tj", passedPdf);
             Assert.Contains("(PRUEFUNG NICHT BESTANDEN) Tj", failedPdf);
             Assert.Contains("(8 / 10) Tj", failedPdf);
             Assert.Equal(failed.TotalCount - failed.PassedCount, failedPdf.Split("(FEHLER) Tj").Length - 1);

@@ -181,7 +181,7 @@ public sealed class InspectionPdfService
     {
         public static byte[] Build(string content)
         {
-            var stream=System.Text.Encoding.ASCII.GetBytes(content);
+            var stream=System.Text.Encoding.Latin1.GetBytes(content);
             var objects=new List<byte[]>();
             objects.Add(Ascii("<< /Type /Catalog /Pages 2 0 R >>"));
             objects.Add(Ascii("<< /Type /Pages /Kids [3 0 R] /Count 1 >>"));
