@@ -49,6 +49,8 @@ public class FirmwareTests
         Assert.Equal(5000, complete.Files.Single(f => f.Name == "firmware.bin").SizeBytes);
         Assert.False(incomplete.Ready);
         Assert.Equal("partitions.bin, firmware.bin", incomplete.MissingFiles);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            service.CheckReleaseAsync(catalog.Releases.Single(r => r.Version == "1.10.0"), new CancellationToken(true)));
     }
 
     [Fact]

@@ -376,7 +376,7 @@ public sealed class FirmwareServerService
 
             return new ProbeResult(name, url, true, totalLength, "vorhanden");
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
+        catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException or IOException) && !cancellationToken.IsCancellationRequested)
         {
             return new ProbeResult(name, url, false, null, ex.Message);
         }
