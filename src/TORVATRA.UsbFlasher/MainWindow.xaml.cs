@@ -181,6 +181,7 @@ public partial class MainWindow : Window
             if (await _toolUpdate.CheckDownloadAndLaunchAsync(AppendLogThreadSafe, CancellationToken.None))
             {
                 Application.Current.Shutdown();
+                return;
             }
         }
         catch (Exception ex)
