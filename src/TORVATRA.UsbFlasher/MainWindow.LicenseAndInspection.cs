@@ -186,8 +186,9 @@ namespace TORVATRA.UsbFlasher
             try
             {
                 using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(8));
+                var startedAt = DateTime.Now;
                 var (snapshot, currentPort) = await RunAutomaticWithRecoveryAsync(cts.Token);
-                var result = new InspectionResult { InspectorName = inspector, StartedAt = DateTime.Now };
+                var result = new InspectionResult { InspectorName = inspector, StartedAt = startedAt };
                 ApplyAutomaticSnapshot(result, snapshot);
                 SetInspectionState(
                     "Automatische Prüfung abgeschlossen",
