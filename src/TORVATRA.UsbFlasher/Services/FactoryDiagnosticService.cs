@@ -319,6 +319,13 @@ public sealed class FactoryDiagnosticService : IDisposable
         NativeSerialPort? previous;
         lock (_automaticSessionSync)
         {
+            // Nach Dispose wird kein offener Port mehr übernommen.
+            if (_disposed)
+            {
+                port.Dispose();
+                ThrowIfDisposed();
+            }
+
             previous = _preparedAutomaticPort;
             _preparedAutomaticPort = port;
             _preparedAutomaticPortName = portName;
