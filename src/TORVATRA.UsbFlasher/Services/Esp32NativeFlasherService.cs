@@ -575,6 +575,8 @@ public sealed class Esp32NativeFlasherService
             }
 
             var value = next.Value;
+            // Ein Frame, der noch ankommt, wird nicht mitten im Empfang abgeschnitten.
+            if (inFrame || value == 0xC0) deadline = Environment.TickCount64 + timeoutMs;
             if (!inFrame)
             {
                 if (value == 0xC0) inFrame = true;
