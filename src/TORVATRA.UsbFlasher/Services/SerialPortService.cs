@@ -225,8 +225,10 @@ public sealed class SerialPortService
                 {
                     using var instanceKey = hardwareIdKey.OpenSubKey(instanceName);
                     using var parametersKey = instanceKey?.OpenSubKey("Device Parameters");
+                    // Enum\USB also keeps unplugged devices; only a present one has the volatile Control key.
+                    using var controlKey = instanceKey?.OpenSubKey("Control");
 
-                    if (instanceKey is null || parametersKey is null)
+                    if (instanceKey is null || parametersKey is null || controlKey is null)
                         continue;
 
                     if (parametersKey.GetValue("PortName") is not string port || !IsComPortName(port))
